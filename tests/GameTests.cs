@@ -24,8 +24,11 @@ public class GameTests
         using (TestGame game = new TestGame())
         {
             game.Frame();
-            Assert.Equal(Color.Red.ToArgb(), Screen.At(game, 150, 150).ToArgb());
-            Assert.Equal(Color.Black.ToArgb(), Screen.At(game, 2, 2).ToArgb());
+            using (Bitmap shot = Screen.Capture(game))
+            {
+                Assert.Equal(Color.Red.ToArgb(), shot.GetPixel(150, 150).ToArgb());
+                Assert.Equal(Color.Black.ToArgb(), shot.GetPixel(2, 2).ToArgb());
+            }
         }
     }
 }
@@ -49,11 +52,5 @@ static class Screen
         using (Graphics g = Graphics.FromImage(shot))
             g.CopyFromScreen(control.PointToScreen(Point.Empty), Point.Empty, shot.Size);
         return shot;
-    }
-
-    public static Color At(Control control, int x, int y)
-    {
-        using (Bitmap shot = Capture(control))
-            return shot.GetPixel(x, y);
     }
 }

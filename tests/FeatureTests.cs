@@ -97,10 +97,11 @@ public class FeatureTests
     }
 
     [Fact]
-    public void SpatialHashTruncatesToOneCellWithinRange()
+    public void SpatialHashFloorsToOneCellWithinRange()
     {
         Assert.Equal(Feature.SpatialHash(1, 2, 3), Feature.SpatialHash(1.9, 2.5, 3.1));
         Assert.NotEqual(Feature.SpatialHash(1, 2, 3), Feature.SpatialHash(2, 2, 3));
+        Assert.NotEqual(Feature.SpatialHash(-0.5, 0, 0), Feature.SpatialHash(0.5, 0, 0));
         foreach (double v in new[] { -1e6, -7.5, 0, 3.3, 1e6 })
             Assert.InRange(Feature.SpatialHash(v, -v, v * 3), 0, 11212);
     }
@@ -144,8 +145,10 @@ public class FeatureTests
         Assert.Contains(mover, feature.spatial[Feature.SpatialHash(6.1, 5, 5)].ToArray());
         Assert.DoesNotContain(mover, feature.spatial[Feature.SpatialHash(5.9, 5, 5)].ToArray());
 
+        // Each neighbour counts once: 1/r^4 - 1/r^2 at r = 0.5 is 12, a hundredth of it per step.
         feature.DoPhysics();
-        Assert.True(left.vx < 0 && right.vx > 0);
+        Assert.Equal(-0.12, left.vx, 6);
+        Assert.True(right.vx > 0);
     }
 
     // A feature whose particles are only those given, with every bucket empty.

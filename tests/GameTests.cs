@@ -1,6 +1,8 @@
 using System.Drawing;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using Microsoft.DirectX.Direct3D;
 using RENRITIA.Retreat.Direct3D;
 using Xunit;
 
@@ -10,20 +12,28 @@ public class GameTests
 {
     class TestGame : Game
     {
-        public void Frame()
+        public void Frame(bool loseDevice)
         {
             InitializeGraphics();
             Screen.Show(this);
+            if (loseDevice)
+            {
+                ((Device)typeof(Game).GetField("device", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this)).LoseDevice();
+                Render();
+            }
             Render();
         }
     }
 
-    [Fact]
-    public void RenderDrawsTheTriangleOnBlack()
+    // With a lost device, the first frame fails to present and the next one resets the device and draws.
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void RenderDrawsTheTriangleOnBlack(bool loseDevice)
     {
         using (TestGame game = new TestGame())
         {
-            game.Frame();
+            game.Frame(loseDevice);
             using (Bitmap shot = Screen.Capture(game))
             {
                 Assert.Equal(Color.Red.ToArgb(), shot.GetPixel(150, 150).ToArgb());

@@ -97,7 +97,7 @@ namespace Microsoft.DirectX.Direct3D
     public enum FillMode { Solid }
     public enum MeshFlags { OptimizeVertexCache }
     public enum Usage { None }
-    public enum Pool { Default }
+    public enum Pool { Managed }
     public enum LockFlags { None }
     [Flags] public enum VertexFormats { Transformed = 1, Diffuse = 2 }
     public enum ResultCode { Success, DeviceLost, DeviceNotReset }
@@ -215,6 +215,10 @@ namespace Microsoft.DirectX.Direct3D
         public void DrawSubset(int attributeID)
         {
             device.DrawSphere(radius);
+        }
+
+        public void Dispose()
+        {
         }
     }
 

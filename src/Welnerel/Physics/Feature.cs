@@ -112,8 +112,8 @@ namespace Welnerel.Physics
 		}
 		
 		/// <summary>
-		/// Maps a point to one of 11213 buckets. Casting to int truncates toward zero, so a cell is
-		/// one unit wide, but (-1, 1) all lands in cell 0. The products wrap on overflow in the
+		/// Maps a point to one of 11213 buckets. Flooring makes each cell one unit wide, on both
+		/// sides of zero too. The products wrap on overflow in the
 		/// default unchecked context, and Math.Abs folds the possibly negative remainder, giving
 		/// 0..11212.
 		/// </summary>
@@ -126,9 +126,9 @@ namespace Welnerel.Physics
 			int big3 = 15486013;		
 			int N = 11213;
 			
-			px = (int)x;
-			py = (int)y;
-			pz = (int)z;
+			px = (int)Math.Floor(x);
+			py = (int)Math.Floor(y);
+			pz = (int)Math.Floor(z);
 			
 			return Math.Abs( ((px * big1) ^ (py * big2) ^ (pz * big3)) %  N);
 
@@ -201,6 +201,9 @@ namespace Welnerel.Physics
 		
 		protected void CreateObjects(Device device)
 		{
+			// A reset recreates the mesh, so the one it replaces is released first.
+			if(mesh != null)
+				mesh.Dispose();
 			mesh = Mesh.Sphere(device, 0.1f, 7, 7);
 			// The adjacency buffer must hold three ints per face. Ten per face leaves spare room.
 			int[] adj = new int[mesh.NumberFaces * 10];

@@ -9,7 +9,7 @@ namespace RENRITIA.Retreat.Direct3D
         protected VertexBuffer CreateVertexBuffer(Device device)
         {
             // Pre-transformed vertices are in window pixels, listed clockwise; the triangle lies
-            // inside the default window's client area.
+            // inside the default window's client area. A managed buffer keeps them across a reset.
             int color = Color.Red.ToArgb();
             CustomVertex.TransformedColored[] triangle =
             {
@@ -19,7 +19,7 @@ namespace RENRITIA.Retreat.Direct3D
             };
 
             VertexBuffer buffer = new VertexBuffer(typeof(CustomVertex.TransformedColored), triangle.Length,
-                device, Usage.None, CustomVertex.TransformedColored.Format, Pool.Default);
+                device, Usage.None, CustomVertex.TransformedColored.Format, Pool.Managed);
             buffer.SetData(triangle, 0, LockFlags.None);
 
             device.VertexFormat = CustomVertex.TransformedColored.Format;

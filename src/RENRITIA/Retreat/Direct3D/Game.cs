@@ -10,6 +10,8 @@ namespace RENRITIA.Retreat.Direct3D
     {
         Device device;
         VertexBuffer vertices;
+        PresentParameters info;
+        bool deviceLost;
 
         static void Main()
         {
@@ -34,7 +36,7 @@ namespace RENRITIA.Retreat.Direct3D
 
         protected bool InitializeGraphics()
         {
-            PresentParameters info = new PresentParameters();
+            info = new PresentParameters();
             info.Windowed = true;
             info.SwapEffect = SwapEffect.Discard;
 
@@ -49,6 +51,26 @@ namespace RENRITIA.Retreat.Direct3D
 
         protected void Render()
         {
+            // A lost device draws nothing until it can be reset. Reset returns every device state to
+            // its default, the vertex format too.
+            if (deviceLost)
+            {
+                int coopLevel;
+                device.CheckCooperativeLevel(out coopLevel);
+                if ((ResultCode)coopLevel != ResultCode.DeviceNotReset)
+                    return;
+                try
+                {
+                    device.Reset(info);
+                }
+                catch (DeviceLostException)
+                {
+                    return;
+                }
+                device.VertexFormat = CustomVertex.TransformedColored.Format;
+                deviceLost = false;
+            }
+
             // Only the color target is cleared; the depth value 1.0 and stencil 0 are ignored
             // without those flags.
             device.Clear(ClearFlags.Target, Color.Black, 1.0f, 0);
@@ -60,7 +82,14 @@ namespace RENRITIA.Retreat.Direct3D
             device.DrawPrimitives(PrimitiveType.TriangleList, 0, 1);
 
             device.EndScene();
-            device.Present();
+            try
+            {
+                device.Present();
+            }
+            catch (DeviceLostException)
+            {
+                deviceLost = true;
+            }
         }
 
         protected void DisposeGraphics()

@@ -216,8 +216,6 @@ namespace Welnerel.Physics
 		
 		protected void SetupMatrices()
 		{
-			float time = System.Environment.TickCount / 500.0f;
-
 			device.Transform.View = Matrix.LookAtLH(new Vector3(0, 0.5f, -1000f),
 				new Vector3(0, 0.5f, 0),
 				new Vector3(0, 1, 0));

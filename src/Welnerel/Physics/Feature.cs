@@ -223,7 +223,7 @@ namespace Welnerel.Physics
 			// The very narrow field of view (pi/400) combined with the camera at z = -1000 gives
 			// an almost orthographic view of the cloud.
 			device.Transform.Projection = Matrix.PerspectiveFovLH((float)Math.PI / 400,
-				(float)Width / (float)Height, 90, 1100.0f);
+				(float)Width / Height, 90, 1100.0f);
 		}
 		
 		protected void Render()
@@ -250,7 +250,7 @@ namespace Welnerel.Physics
 			alpha += 0.01f;
 			
 			DoPhysics();
-			for(int i=0; i< (tropfen as ArrayList).Count; i++)
+			for(int i=0; i< tropfen.Count; i++)
 			{
 				Wasser w = (Wasser)tropfen[i];
 				
